@@ -956,7 +956,7 @@ namespace DecoyBell
         /// </summary>
         private NetworkRestoreResult HandleIpcRestoreNetwork()
         {
-            NetworkRestoreResult result = ExecuteNetworkRestoreCore();
+            NetworkRestoreResult result = ExecuteNetworkRestoreCore(_wfp);
             // UI work is skipped when the form is gone or has no handle yet, because BeginInvoke
             // needs a window handle.
             if (!IsDisposed && IsHandleCreated)
@@ -1234,7 +1234,7 @@ namespace DecoyBell
         /// </summary>
         private NetworkRestoreResult RestoreNetworkOnly(bool showFeedback)
         {
-            NetworkRestoreResult result = ExecuteNetworkRestoreCore();
+            NetworkRestoreResult result = ExecuteNetworkRestoreCore(_wfp);
             AppendLog(result.Success ? "Network Restore" : "Restore Error", "WFP", "-", result.Message);
 
             RefreshSystemStatusBanner();
@@ -1256,14 +1256,14 @@ namespace DecoyBell
         /// held by another process remains, Success is false. Any exception becomes a failed result
         /// with RemovedAny left at its default.
         /// </summary>
-        private NetworkRestoreResult ExecuteNetworkRestoreCore()
+        internal static NetworkRestoreResult ExecuteNetworkRestoreCore(WfpFirewall wfp)
         {
             var result = new NetworkRestoreResult();
 
             try
             {
-                bool removedAny = _wfp.RemoveAllBlocks();
-                WfpStatus status = _wfp.GetStatus();
+                bool removedAny = wfp.RemoveAllBlocks();
+                WfpStatus status = wfp.GetStatus();
 
                 if (status.IsAnyBlockActive)
                 {
@@ -1610,7 +1610,7 @@ namespace DecoyBell
         /// b.exe,,\r\n c.exe" becomes a.exe, b.exe and c.exe, and a null or blank input gives an
         /// empty list.
         /// </summary>
-        private static List<string> ParseAllowlist(string raw)
+        internal static List<string> ParseAllowlist(string raw)
         {
             var list = new List<string>();
             if (string.IsNullOrWhiteSpace(raw)) return list;

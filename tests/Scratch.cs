@@ -1,0 +1,44 @@
+/*
+ * A scratch folder for one test under the test output folder, which root owns with mode 0755, so
+ * its parents pass the program's folder checks; removed again when the test ends.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace DecoyBell.Tests
+{
+    internal sealed class Scratch : IDisposable
+    {
+        public string Root { get; private set; }
+
+        public Scratch()
+        {
+            Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scratch", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
+        }
+
+        public string File(string name, string text = "decoy")
+        {
+            string path = Path.Combine(Root, name);
+            System.IO.File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>
+        /// Runs a shell command such as chmod or ln and waits for it.
+        /// </summary>
+        public static void Shell(string command)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"") { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+            }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Root, true);
+        }
+    }
+}

@@ -1,6 +1,7 @@
 /*
- * A scratch folder for one test under the test output folder, which root owns with mode 0755, so
- * its parents pass the program's folder checks; removed again when the test ends.
+ * A scratch folder for one test beside the program data folder (/usr/share under Mono), whose
+ * parents root owns with mode 0755 wherever the tests run, so they pass the program's folder
+ * checks; removed again when the test ends.
  */
 using System;
 using System.Diagnostics;
@@ -14,7 +15,8 @@ namespace DecoyBell.Tests
 
         public Scratch()
         {
-            Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scratch", Guid.NewGuid().ToString("N"));
+            Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "DecoyBell.Tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
         }
 

@@ -10,7 +10,8 @@ dotnet build tests/DecoyBell.Tests.csproj -c Release -nologo -v quiet
 
 export DECOYBELL_STUB_STATE="$(mktemp -d)"
 . stubs/env.sh
-runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+packages="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: *//')"
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 results="$DECOYBELL_STUB_STATE/results.xml"
 status=0
 mono "$runner" tests/bin/Release/net48/DecoyBell.Tests.dll -parallel none -noshadow -xml "$results" || status=$?

@@ -116,7 +116,9 @@ namespace DecoyBell
 
                 if (File.Exists(filePath))
                 {
+                    // Replacing keeps the descriptor of the file replaced, so it is set again.
                     File.Replace(tempPath, filePath, null);
+                    WriteAdminOnlySecurity(filePath, false);
                 }
                 else
                 {

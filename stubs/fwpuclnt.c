@@ -270,9 +270,39 @@ static uint32_t delete_by_key(engine *e, int kind, const GUID *key, uint32_t not
     return 0;
 }
 
-/* Outside a transaction, each call is its own transaction that keeps its change on success. */
-#define IMPLICIT_BEGIN(e) int implicit = !(e)->in_txn; if (implicit) begin(e)
-#define IMPLICIT_END(e, rc) if (implicit) finish((e), (rc) == 0)
+/*
+ * Outside a transaction, each add or delete is its own transaction that keeps its change only on
+ * success; inside one, the change waits for the commit.
+ */
+static uint32_t add_in_transaction(engine *e, record *r)
+{
+    int implicit = !e->in_txn;
+    if (implicit)
+    {
+        begin(e);
+    }
+    uint32_t rc = add(e, r);
+    if (implicit)
+    {
+        finish(e, rc == 0);
+    }
+    return rc;
+}
+
+static uint32_t delete_in_transaction(engine *e, int kind, const GUID *key, uint32_t not_found)
+{
+    int implicit = !e->in_txn;
+    if (implicit)
+    {
+        begin(e);
+    }
+    uint32_t rc = delete_by_key(e, kind, key, not_found);
+    if (implicit)
+    {
+        finish(e, rc == 0);
+    }
+    return rc;
+}
 
 uint32_t FwpmEngineOpen0(const uint16_t *serverName, uint32_t authnService, void *authIdentity,
                          const FWPM_SESSION0 *session, void **engineHandle)
@@ -348,51 +378,34 @@ uint32_t FwpmTransactionAbort0(void *engineHandle)
 uint32_t FwpmProviderAdd0(void *engineHandle, const FWPM_PROVIDER0 *provider, void *sd)
 {
     (void)sd;
-    engine *e = engineHandle;
     record r = { .kind = KIND_PROVIDER, .flags = provider->flags, .key = provider->providerKey };
-    IMPLICIT_BEGIN(e);
-    uint32_t rc = add(e, &r);
-    IMPLICIT_END(e, rc);
-    return rc;
+    return add_in_transaction(engineHandle, &r);
 }
 
 uint32_t FwpmProviderDeleteByKey0(void *engineHandle, const GUID *key)
 {
-    engine *e = engineHandle;
-    IMPLICIT_BEGIN(e);
-    uint32_t rc = delete_by_key(e, KIND_PROVIDER, key, FWP_E_PROVIDER_NOT_FOUND);
-    IMPLICIT_END(e, rc);
-    return rc;
+    return delete_in_transaction(engineHandle, KIND_PROVIDER, key, FWP_E_PROVIDER_NOT_FOUND);
 }
 
 uint32_t FwpmSubLayerAdd0(void *engineHandle, const FWPM_SUBLAYER0 *subLayer, void *sd)
 {
     (void)sd;
-    engine *e = engineHandle;
     record r = { .kind = KIND_SUBLAYER, .flags = subLayer->flags, .key = subLayer->subLayerKey };
     if (subLayer->providerKey != NULL)
     {
         r.provider = *subLayer->providerKey;
     }
-    IMPLICIT_BEGIN(e);
-    uint32_t rc = add(e, &r);
-    IMPLICIT_END(e, rc);
-    return rc;
+    return add_in_transaction(engineHandle, &r);
 }
 
 uint32_t FwpmSubLayerDeleteByKey0(void *engineHandle, const GUID *key)
 {
-    engine *e = engineHandle;
-    IMPLICIT_BEGIN(e);
-    uint32_t rc = delete_by_key(e, KIND_SUBLAYER, key, FWP_E_SUBLAYER_NOT_FOUND);
-    IMPLICIT_END(e, rc);
-    return rc;
+    return delete_in_transaction(engineHandle, KIND_SUBLAYER, key, FWP_E_SUBLAYER_NOT_FOUND);
 }
 
 uint32_t FwpmFilterAdd0(void *engineHandle, const FWPM_FILTER0 *filter, void *sd, uint64_t *id)
 {
     (void)sd;
-    engine *e = engineHandle;
     record r = {
         .kind = KIND_FILTER, .flags = filter->flags, .action = filter->action.type,
         .key = filter->filterKey, .parent = filter->subLayerKey, .layer = filter->layerKey
@@ -401,13 +414,11 @@ uint32_t FwpmFilterAdd0(void *engineHandle, const FWPM_FILTER0 *filter, void *sd
     {
         r.provider = *filter->providerKey;
     }
-    IMPLICIT_BEGIN(e);
-    uint32_t rc = add(e, &r);
+    uint32_t rc = add_in_transaction(engineHandle, &r);
     if (rc == 0 && id != NULL)
     {
         *id = r.id;
     }
-    IMPLICIT_END(e, rc);
     return rc;
 }
 
@@ -415,7 +426,11 @@ uint32_t FwpmFilterAdd0(void *engineHandle, const FWPM_FILTER0 *filter, void *sd
 uint32_t FwpmFilterGetByKey0(void *engineHandle, const GUID *key, FWPM_FILTER0 **filter)
 {
     engine *e = engineHandle;
-    IMPLICIT_BEGIN(e);
+    int implicit = !e->in_txn;
+    if (implicit)
+    {
+        begin(e);
+    }
     record *r = find(e, KIND_FILTER, key);
     uint32_t rc = FWP_E_FILTER_NOT_FOUND;
     *filter = NULL;
@@ -440,11 +455,7 @@ uint32_t FwpmFilterGetByKey0(void *engineHandle, const GUID *key, FWPM_FILTER0 *
 
 uint32_t FwpmFilterDeleteByKey0(void *engineHandle, const GUID *key)
 {
-    engine *e = engineHandle;
-    IMPLICIT_BEGIN(e);
-    uint32_t rc = delete_by_key(e, KIND_FILTER, key, FWP_E_FILTER_NOT_FOUND);
-    IMPLICIT_END(e, rc);
-    return rc;
+    return delete_in_transaction(engineHandle, KIND_FILTER, key, FWP_E_FILTER_NOT_FOUND);
 }
 
 void FwpmFreeMemory0(void **p)

@@ -316,7 +316,7 @@ namespace DecoyBell
             // 4. Persistence & Startup Group
             var grpPersistence = new GroupBox
             {
-                Text = "Persistence & Windows Startup (stored in Admin-only %ProgramData%\\FileMon\\settings.json)",
+                Text = "Persistence && Windows Startup (stored in Admin-only %ProgramData%\\FileMon\\settings.json)",
                 Dock = DockStyle.Fill,
                 Padding = new Padding(10, 4, 10, 4)
             };
@@ -462,7 +462,7 @@ namespace DecoyBell
             // 6. Activity Log Group
             var grpEvents = new GroupBox
             {
-                Text = "Activity & Alert Log",
+                Text = "Activity && Alert Log",
                 Dock = DockStyle.Fill,
                 Padding = new Padding(8)
             };

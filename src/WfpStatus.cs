@@ -2,10 +2,6 @@
  * Plain records for the network block: WfpStatus holds filter presence and counts and
  * dynamic-session ownership, and NetworkRestoreResult reports a restore's outcome.
  */
-using System.Net.NetworkInformation;
-using System.Security.Principal;
-using System.Xml.Serialization;
-
 namespace DecoyBell
 {
     internal sealed class WfpStatus

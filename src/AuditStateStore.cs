@@ -8,9 +8,9 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
 using System.Security.AccessControl;
 
 namespace DecoyBell
@@ -126,7 +126,7 @@ namespace DecoyBell
             string archivePath = Path.Combine(
                 stateDir,
                 string.Format(
-                    global::System.Globalization.CultureInfo.InvariantCulture,
+                    CultureInfo.InvariantCulture,
                     "audit-unresolved-{0:yyyyMMdd-HHmmss}-{1:N}.json",
                     DateTime.UtcNow,
                     Guid.NewGuid()));

@@ -9,6 +9,7 @@
  * order of acquisition.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -81,7 +82,7 @@ namespace DecoyBell
         internal static void ValidateStartupDirectory(DirectoryInfo directory)
         {
             // Walk from the nearest directory up to the root, then check from the root down.
-            System.Collections.Generic.Stack<DirectoryInfo> ancestors = new System.Collections.Generic.Stack<DirectoryInfo>();
+            Stack<DirectoryInfo> ancestors = new Stack<DirectoryInfo>();
             for (DirectoryInfo current = directory; current != null; current = current.Parent)
             {
                 ancestors.Push(current);
@@ -550,7 +551,7 @@ namespace DecoyBell
             {
                 return com.ErrorCode == HRESULT_FILE_NOT_FOUND || com.ErrorCode == HRESULT_PATH_NOT_FOUND;
             }
-            return ex is System.IO.FileNotFoundException || ex is System.IO.DirectoryNotFoundException;
+            return ex is FileNotFoundException || ex is DirectoryNotFoundException;
         }
 
         /// <summary>

@@ -8,6 +8,7 @@
  * keys, and _sync serializes access to the session handle.
  */
 using System;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 namespace DecoyBell
@@ -749,7 +750,7 @@ namespace DecoyBell
         {
             // The uint is cast to int because Win32Exception takes an int, so codes at or above
             // 0x80000000 are passed as negative values.
-            string detail = new System.ComponentModel.Win32Exception((int)errorCode).Message;
+            string detail = new Win32Exception((int)errorCode).Message;
             // X8 pads the hex code to eight digits.
             return string.Format("{0} (0x{1:X8}: {2})", message, errorCode, detail);
         }

@@ -902,7 +902,7 @@ namespace DecoyBell
                 {
                     // Passing true resets the checkbox to the real task state so it no longer
                     // claims a registration that failed.
-                    RefreshStartupTaskStatus(true); // reset checkbox to the actual registered state
+                    RefreshStartupTaskStatus(true);
                     AppendLog("Startup Error", "TaskScheduler", "-", ex.Message);
                     MessageBox.Show(this,
                         "Could not update Windows sign-in startup task:\r\n\r\n" + ex.Message +
